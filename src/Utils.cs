@@ -75,9 +75,10 @@ namespace Green.DbTools
         {
             GZipCompress gz = new GZipCompress();
             gz.InputFile = fileName;
-            // "C:\T\Data.SQL.gz" becomes "c:\t\data.sql"; the compressed input is deleted once
-            // Uncompress returns.
-            gz.OutputFile = fileName.ToLower().Replace(".gz", "");
+            // Only the file name is lowercased, as GetFullFileName does: "C:\T\Data.SQL.gz"
+            // becomes "C:\T\data.sql"; the compressed input is deleted once Uncompress returns.
+            int nameStart = fileName.LastIndexOfAny(new char[] { '\\', '/' }) + 1;
+            gz.OutputFile = fileName.Substring(0, nameStart) + fileName.Substring(nameStart).ToLower().Replace(".gz", "");
             gz.Uncompress();
             File.Delete(fileName);
             return gz.OutputFile;

@@ -1,0 +1,2 @@
+INSERT INTO DeployLog (Step) VALUES ('post-execution')
+GO

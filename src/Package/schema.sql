@@ -1,0 +1,11 @@
+CREATE TABLE Customers (
+    Id INT NOT NULL PRIMARY KEY,
+    Name NVARCHAR(100) NOT NULL
+)
+GO
+CREATE TABLE Orders (
+    Id INT NOT NULL PRIMARY KEY,
+    CustomerId INT NOT NULL REFERENCES Customers (Id),
+    Amount DECIMAL(10, 2) NOT NULL
+)
+GO
