@@ -1,0 +1,296 @@
+/*
+ * The window jobs: the real forms under Xvfb, in this process, with Program._params and
+ * Program.Deploy set as Program.Main sets them; modal dialogs are answered by Dialogs.
+ */
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+namespace Green.DbTools.Tests
+{
+	[Collection("package")]
+	public class WindowTests : IDisposable
+	{
+		readonly StandIn _server;
+		_frmMain _form;
+
+		public WindowTests(StandIn server)
+		{
+			_server = server;
+			SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+		}
+
+		public void Dispose()
+		{
+			if (_form != null)
+				_form.Close();
+		}
+
+		/// <summary>
+		/// Opens the main window as a run without switches does, aimed at the stand-in.
+		/// </summary>
+		_frmMain Open(string database, params object[] settings)
+		{
+			Window.Start(string.Empty, settings);
+			_form = new _frmMain(false);
+			_form.Show();
+			Field<TextBox>("_cmbServer").Text = _server.Server;
+			Field<TextBox>("_txtNew").Text = database;
+			return _form;
+		}
+
+		T Field<T>(string name)
+		{
+			return (T)typeof(_frmMain).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(_form);
+		}
+
+		List<string> Deploy()
+		{
+			using (Dialogs dialogs = new Dialogs())
+			{
+				Field<Button>("_btnDeploy").PerformClick();
+				return dialogs.Seen;
+			}
+		}
+
+		[Fact]
+		public void MainWindowShowsSettingsAndServerDatabases()
+		{
+			string db = StandIn.NewName("Job9");
+			_server.Scalar("master", "CREATE DATABASE [" + db + "]");
+			Open("Demo");
+
+			Assert.Equal("EasySQL Deploy package", _form.Text);
+			Assert.Equal("Deploy", Field<Button>("_btnDeploy").Text);
+			Assert.Equal("(New Database)", Field<ComboBox>("_cmbDatabase").Text);
+			Assert.True(Field<TextBox>("_txtNew").Visible);
+			Assert.Equal("sa", Field<TextBox>("_txtUser").Text);
+			Assert.Equal(6, Field<ContextMenuStrip>("_mnuViewScript").Items.Count);
+			Bitmap banner = (Bitmap)Field<PictureBox>("_pbBanner").Image;
+			Assert.NotEqual(banner.GetPixel(0, 0), banner.GetPixel(25, 15));
+			Assert.True(Field<Panel>("pnlAuth").Visible);
+			Field<RadioButton>("_rbWinAuth").Checked = true;
+			Assert.False(Field<Panel>("pnlAuth").Visible);
+			Field<RadioButton>("_rbSQLAuth").Checked = true;
+
+			Window.Call(_form, "cmbDatabase_dropdown", null, EventArgs.Empty);
+
+			DataTable list = (DataTable)Field<ComboBox>("_cmbDatabase").DataSource;
+			string[] names = list.Rows.Cast<DataRow>().Select(r => (string)r[0]).ToArray();
+			Assert.Equal("(New Database)", names[0]);
+			Assert.Contains(db, names);
+			Assert.Contains("master", names);
+		}
+
+		[Fact]
+		public void DeployFromTheWindowRunsEveryStep()
+		{
+			string db = StandIn.NewName("Job10");
+			Open(db);
+
+			List<string> dialogs = Deploy();
+
+			Assert.Empty(dialogs);
+			Assert.Equal(3L, _server.Scalar(db, "SELECT COUNT(*) FROM Customers"));
+			frmProgress progress = Field<frmProgress>("_progress");
+			Assert.Equal(7, progress.CurBatch);
+			Assert.Equal(7, progress.ProgressCtrl1.ProgressBar.Value);
+			Assert.Equal(8, progress.ProgressCtrl1.SuccessCount);
+			Assert.Equal(0, progress.ProgressCtrl1.ErrorCount);
+			Assert.Equal("Close", progress._btnClose.Text);
+		}
+
+		[Fact]
+		public void SwitchesWithoutSilentDeployAtOnce()
+		{
+			string db = StandIn.NewName("Job11");
+			Window.Start(_server.Switches(db));
+
+			using (new Dialogs())
+				_form = new _frmMain(true);
+
+			Assert.Equal(3L, _server.Scalar(db, "SELECT COUNT(*) FROM Orders"));
+		}
+
+		class Recorder : IScriptViewer
+		{
+			public readonly List<string> Calls = new List<string>();
+
+			public void View(string file, bool asReadOnly)
+			{
+				Calls.Add(Path.GetFileName(file.Replace('\\', '/')) + (asReadOnly ? " read-only" : " editable"));
+			}
+
+			public void ViewText(string text, string title)
+			{
+				Calls.Add(title + ": " + text);
+			}
+		}
+
+		[Fact]
+		public void ScriptMenuShowsEachScriptByItsAccessAndEditsRun()
+		{
+			string db = StandIn.NewName("Job12");
+			Open(db);
+			Recorder viewer = new Recorder();
+			_form.Viewer = viewer;
+			Field<List<string>>("_fileCache").AddRange(Program.Deploy.FileCache);
+
+			foreach (ToolStripItem item in Field<ContextMenuStrip>("_mnuViewScript").Items)
+				item.PerformClick();
+			File.AppendAllText(Utils.GetFullFileName(Settings.SchemaResource), "CREATE TABLE Edited (Id INT)\nGO\n");
+			Deploy();
+
+			Assert.Equal(new[] { "schema.sql editable", "data.sql read-only", "pre.sql read-only", "post.sql read-only", "View warnings: " + Settings.Warnings, "View script summary: " + Settings.Summary }, viewer.Calls);
+			Assert.Equal("Edited", _server.Scalar(db, "SELECT name FROM sqlite_master WHERE name = 'Edited'"));
+		}
+
+		[Fact]
+		public void EmbeddedEditorShowsTheScript()
+		{
+			string dir = Package.Variant("editor", "TextEditorEmbeded", true);
+			ProcessStartInfo info = new ProcessStartInfo("mono", "package.exe") { UseShellExecute = false, WorkingDirectory = dir };
+			info.EnvironmentVariables["MONO_IOMAP"] = "all";
+			info.EnvironmentVariables["LANG"] = "en_US.UTF-8";
+			using (Process package = Process.Start(info))
+			{
+				try
+				{
+					string main = XDoTool("search --sync --name \"^EasySQL Deploy package$\"");
+					Thread.Sleep(1500);
+					XDoTool("mousemove --window " + main + " 80 110 click 1");
+					Thread.Sleep(1000);
+					XDoTool("mousemove --window " + main + " 110 135 click 1");
+
+					Assert.NotEqual(string.Empty, XDoTool("search --sync --name \"^schema.sql$\""));
+				}
+				finally
+				{
+					package.Kill();
+				}
+			}
+		}
+
+		static string XDoTool(string args)
+		{
+			using (Process p = Process.Start(new ProcessStartInfo("timeout", "30 xdotool " + args) { UseShellExecute = false, RedirectStandardOutput = true }))
+			{
+				string output = p.StandardOutput.ReadToEnd().Trim();
+				p.WaitForExit();
+				return output.Split('\n')[0];
+			}
+		}
+
+		[Fact]
+		public void ReadmeLinkUnpacksTheReadmeForTheShell()
+		{
+			Open("Demo");
+
+			List<string> dialogs;
+			using (Dialogs watcher = new Dialogs())
+			{
+				Window.Call(_form, "_lnkReadMe_LinkClicked", null, null);
+				dialogs = watcher.Seen;
+			}
+
+			Assert.Contains("Demo database package", File.ReadAllText(Program.Deploy.ReadmeFile));
+			Assert.Equal(new[] { "Error: No application is associated with the readme file (readme.txt)!" }, dialogs);
+		}
+
+		[Fact]
+		public void SendEmailHandsAMailtoUriToTheShell()
+		{
+			OnError error = new OnError { Package = "package.exe", ShortError = "failed", ErrorText = "SELECT 1" };
+
+			using (Dialogs watcher = new Dialogs())
+			{
+				Window.Call(error, "_btnEmail_Click", null, EventArgs.Empty);
+				Assert.StartsWith("Error: Error launching default mail client:", Assert.Single(watcher.Seen));
+			}
+		}
+
+		[Fact]
+		public void NewDatabaseThatExistsIsRefused()
+		{
+			string db = StandIn.NewName("Job4w");
+			_server.Scalar("master", "CREATE DATABASE [" + db + "]");
+			Open(db);
+
+			List<string> dialogs = Deploy();
+
+			Assert.Equal(new[] { "Error: The Database \"" + db + "\" already exists." + Environment.NewLine + "Deploy failed." }, dialogs);
+			Assert.Null(_server.Scalar(db, "SELECT name FROM sqlite_master WHERE name = 'Customers'"));
+		}
+
+		[Fact]
+		public void UpdatePackageNeedsTheDatabase()
+		{
+			string db = StandIn.NewName("Job5w");
+			Window.Start(string.Empty, "OperationType", "Update", "DataBase", db);
+			_form = new _frmMain(false);
+			_form.Show();
+			Field<TextBox>("_cmbServer").Text = _server.Server;
+
+			Assert.Equal("EasySQL Update package", _form.Text);
+			Assert.Equal("Update", Field<Button>("_btnDeploy").Text);
+			Assert.False(Field<TextBox>("_txtNew").Visible);
+			Assert.Equal(db, Field<ComboBox>("_cmbDatabase").Text);
+			Assert.Equal(new[] { "Error: Database \"" + db + "\"does not exist." + Environment.NewLine + "You can't perform an update procedure." }, Deploy());
+			Assert.False(Program.Deploy.NewDatabase);
+		}
+
+		[Fact]
+		public void FailingScriptShowsTheErrorAndDropsTheNewDatabase()
+		{
+			string db = StandIn.NewName("Job6w");
+			Open(db);
+			File.WriteAllText(Utils.GetFullFileName(Settings.SchemaResource), "CREATE TABLE Broken (\nGO\n");
+
+			List<string> dialogs = Deploy();
+
+			Assert.StartsWith("Package execution error!: SQLite Error 1: 'incomplete input'.", Assert.Single(dialogs));
+			Assert.EndsWith("| CREATE TABLE Broken (\n", dialogs[0]);
+			Assert.Equal(-1, Program._exitCode);
+			Assert.False(_server.Exists(db));
+			Assert.Equal(1, Field<frmProgress>("_progress").ProgressCtrl1.ErrorCount);
+		}
+
+		[Fact]
+		public void OlderServerAsksBeforeDeploying()
+		{
+			using (StandIn older = StandIn.OfVersion("9.00.5000"))
+			{
+				string db = StandIn.NewName("Job7w");
+				Open(db);
+				Field<TextBox>("_cmbServer").Text = older.Server;
+
+				List<string> dialogs;
+				using (Dialogs watcher = new Dialogs { Answer = DialogResult.No })
+				{
+					Field<Button>("_btnDeploy").PerformClick();
+					dialogs = watcher.Seen;
+				}
+
+				Assert.StartsWith("SQL Server version conflict: The package was generated from a SQL Server version (10) database.\nThe selected server has installed SQL Server version (9).", Assert.Single(dialogs));
+				Assert.False(older.Exists(db));
+			}
+		}
+
+		[Fact]
+		public void RefusedLoginIsShown()
+		{
+			Open(StandIn.NewName("Job8w"));
+			Field<TextBox>("_txtPassword").Text = "wrong";
+
+			Assert.StartsWith("Error: Login failed for user 'sa'.", Assert.Single(Deploy()));
+		}
+	}
+}
