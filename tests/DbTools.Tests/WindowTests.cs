@@ -30,8 +30,13 @@ namespace Green.DbTools.Tests
 
 		public void Dispose()
 		{
+			// Closes this test's windows for good, so that none stays on the display.
 			if (_form != null)
-				_form.Close();
+			{
+				Field<frmProgress>("_progress").Dispose();
+				_form.Dispose();
+			}
+			Application.DoEvents();
 		}
 
 		/// <summary>
@@ -164,8 +169,9 @@ namespace Green.DbTools.Tests
 			{
 				try
 				{
-					string main = XDoTool("search --sync --name \"^EasySQL Deploy package$\"");
+					string main = XDoTool("search --sync --onlyvisible --name \"^EasySQL Deploy package$\"");
 					Thread.Sleep(1500);
+					XDoTool("windowraise " + main);
 					XDoTool("mousemove --window " + main + " 80 110 click 1");
 					Thread.Sleep(1000);
 					XDoTool("mousemove --window " + main + " 110 135 click 1");
