@@ -213,7 +213,7 @@ INSERT OR IGNORE INTO databases (name, database_id, recovery_model_desc) VALUES 
 			}
 		}
 
-		public void DropDatabase(string name, Session caller)
+		public void DropDatabase(string name)
 		{
 			lock (_catalogLock)
 			{

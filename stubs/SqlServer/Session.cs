@@ -14,7 +14,6 @@ namespace SqlServerStandIn
 	{
 		const int PacketSize = 4096;
 		const string Name = @"(\[(?:[^\]]|\]\])+\]|[^\s\[\];]+)";
-		static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
 
 		private readonly Server _server;
 		private readonly TcpClient _client;
@@ -176,7 +175,7 @@ namespace SqlServerStandIn
 			}
 			_loginDatabase = _server.CatalogName(database);
 			reply.EnvChange(1, _loginDatabase, "master");
-			reply.EnvChange(7, Collation, new byte[0]);
+			reply.EnvChange(7, Tokens.Collation, new byte[0]);
 			reply.EnvChange(4, PacketSize.ToString(), PacketSize.ToString());
 			Use(_loginDatabase);
 			string[] v = _server.Options.Version.Split('.');
@@ -291,7 +290,7 @@ namespace SqlServerStandIn
 				_database = null;
 				try
 				{
-					_server.DropDatabase(name, this);
+					_server.DropDatabase(name);
 				}
 				finally
 				{

@@ -8,7 +8,10 @@ namespace SqlServerStandIn
 {
 	public class Tokens
 	{
-		static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
+		/// <summary>
+		/// The collation sent at login and with every nvarchar column.
+		/// </summary>
+		public static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
 		private readonly MemoryStream _data = new MemoryStream();
 		private readonly BinaryWriter _w;
 
