@@ -338,9 +338,10 @@ namespace Green.DbTools {
             ConfigureDeploy();
 
             _progress.Init();
+            // Handed on before Execute starts the worker, whose first step reports to it at once.
+            Program.Deploy.ProgressType = _progress.ProgressCtrl1;
 
             if (Program.Deploy.Execute(true)) {
-                Program.Deploy.ProgressType = _progress.ProgressCtrl1;
                 _progress.ProgressCtrl1.ProgressBar.Maximum = Settings.TotalSteps;
                 _progress.MaxBatch = Settings.TotalSteps;
                 _progress.CurBatch = 0;

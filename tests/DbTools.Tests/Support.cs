@@ -17,6 +17,7 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Reflection.Emit;
 using System.Resources;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -204,6 +205,9 @@ namespace Green.DbTools.Tests
 		/// </summary>
 		public static void Start(string args, params object[] settings)
 		{
+			// The window thread's context, as a form installs it in the program, so the worker's
+			// completion runs on this thread and not on the test runner's.
+			SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
 			Settings.Manager = new SettingsOverride(settings);
 			Program._params = new Paramex(args.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries));
 			Program.Deploy = new WinDeploy();
@@ -246,7 +250,8 @@ namespace Green.DbTools.Tests
 	/// </summary>
 	public sealed class Dialogs : IDisposable
 	{
-		readonly Timer _timer = new Timer { Interval = 100 };
+		readonly System.Windows.Forms.Timer _timer = new System.Windows.Forms.Timer { Interval = 100 };
+		readonly DateTime _end = DateTime.Now.AddSeconds(90);
 		readonly HashSet<Form> _answered = new HashSet<Form>();
 		public readonly List<string> Seen = new List<string>();
 		public DialogResult Answer = DialogResult.OK;
@@ -260,7 +265,8 @@ namespace Green.DbTools.Tests
 					if (_answered.Contains(form) || form is _frmMain || !form.IsHandleCreated)
 						continue;
 					frmProgress progress = form as frmProgress;
-					if (progress != null && progress._btnClose.Text != "Close")
+					// A run that never ends is closed after a while, so that its test fails and ends.
+					if (progress != null && progress._btnClose.Text != "Close" && DateTime.Now < _end)
 						continue;
 					_answered.Add(form);
 					form.BeginInvoke((MethodInvoker)delegate
@@ -271,6 +277,8 @@ namespace Green.DbTools.Tests
 							Seen.Add(error.Text + ": " + error.ShortError + " | " + error.ErrorText);
 						else if (text != null)
 							Seen.Add(form.Text + ": " + text.GetValue(form));
+						if (progress != null && progress._btnClose.Text != "Close")
+							progress._btnClose.PerformClick();
 						if (progress != null)
 							progress._btnClose.PerformClick();
 						else

@@ -25,7 +25,6 @@ namespace Green.DbTools.Tests
 		public WindowTests(StandIn server)
 		{
 			_server = server;
-			SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
 		}
 
 		public void Dispose()
