@@ -255,6 +255,11 @@ namespace Green.DbTools.Tests
 		readonly HashSet<Form> _answered = new HashSet<Form>();
 		public readonly List<string> Seen = new List<string>();
 		public DialogResult Answer = DialogResult.OK;
+		/// <summary>
+		/// Clicks Cancel in a running progress window a moment after it shows this many steps.
+		/// </summary>
+		public int CancelAtRow;
+		DateTime _cancelAt = DateTime.MaxValue;
 
 		public Dialogs()
 		{
@@ -265,6 +270,17 @@ namespace Green.DbTools.Tests
 					if (_answered.Contains(form) || form is _frmMain || !form.IsHandleCreated)
 						continue;
 					frmProgress progress = form as frmProgress;
+					if (progress != null && CancelAtRow > 0 && progress.ProgressCtrl1.DgScriptProgress.Rows.Count >= CancelAtRow)
+					{
+						// By then the worker has left the progress control and runs that step.
+						if (_cancelAt == DateTime.MaxValue)
+							_cancelAt = DateTime.Now.AddMilliseconds(500);
+						else if (DateTime.Now > _cancelAt)
+						{
+							CancelAtRow = 0;
+							progress._btnClose.PerformClick();
+						}
+					}
 					// A run that never ends is closed after a while, so that its test fails and ends.
 					if (progress != null && progress._btnClose.Text != "Close" && DateTime.Now < _end)
 						continue;

@@ -113,6 +113,24 @@ namespace Green.DbTools.Tests
 		}
 
 		[Fact]
+		public void CancelAbortsTheDeployment()
+		{
+			string db = StandIn.NewName("Job10c");
+			Open(db);
+			File.WriteAllText(Utils.GetFullFileName(Settings.SchemaResource), "WITH RECURSIVE c(x) AS (SELECT 1 UNION ALL SELECT x + 1 FROM c WHERE x < 20000000) SELECT COUNT(*) FROM c\nGO\nCREATE TABLE Late (Id INT)\nGO\n");
+			frmProgress progress = Field<frmProgress>("_progress");
+
+			using (new Dialogs { CancelAtRow = 4 })
+				Field<Button>("_btnDeploy").PerformClick();
+			for (DateTime end = DateTime.Now.AddSeconds(60); progress.ProgressCtrl1.ProgressBar.Value == 0 && DateTime.Now < end; Thread.Sleep(50))
+				Application.DoEvents();
+
+			Assert.Equal(-1, Program._exitCode);
+			Assert.Equal("Operation aborted by user.", progress.ProgressCtrl1.DgScriptProgress.Rows.Cast<DataGridViewRow>().Last().Cells[1].Value);
+			Assert.False(_server.Exists(db));
+		}
+
+		[Fact]
 		public void SwitchesWithoutSilentDeployAtOnce()
 		{
 			string db = StandIn.NewName("Job11");
