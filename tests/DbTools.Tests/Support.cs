@@ -128,16 +128,10 @@ namespace Green.DbTools.Tests
 		/// </summary>
 		public static Run Start(string args, string dir = null, string input = "")
 		{
-			ProcessStartInfo info = new ProcessStartInfo("mono", "package.exe " + args)
-			{
-				UseShellExecute = false,
-				WorkingDirectory = dir ?? StandIn.Bin,
-				RedirectStandardOutput = true,
-				RedirectStandardError = true,
-				RedirectStandardInput = true,
-			};
-			info.EnvironmentVariables["MONO_IOMAP"] = "all";
-			info.EnvironmentVariables["LANG"] = "en_US.UTF-8";
+			ProcessStartInfo info = Info(args, dir ?? StandIn.Bin);
+			info.RedirectStandardOutput = true;
+			info.RedirectStandardError = true;
+			info.RedirectStandardInput = true;
 			using (Process p = Process.Start(info))
 			{
 				p.StandardInput.Write(input);
@@ -148,6 +142,17 @@ namespace Green.DbTools.Tests
 					p.Kill();
 				return new Run { ExitCode = p.ExitCode, Output = output + error.Result };
 			}
+		}
+
+		/// <summary>
+		/// package.exe in dir under mono, as the README starts it.
+		/// </summary>
+		public static ProcessStartInfo Info(string args, string dir)
+		{
+			ProcessStartInfo info = new ProcessStartInfo("mono", "package.exe " + args) { UseShellExecute = false, WorkingDirectory = dir };
+			info.EnvironmentVariables["MONO_IOMAP"] = "all";
+			info.EnvironmentVariables["LANG"] = "en_US.UTF-8";
+			return info;
 		}
 
 		/// <summary>

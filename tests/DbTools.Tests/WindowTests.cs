@@ -178,11 +178,7 @@ namespace Green.DbTools.Tests
 		[Fact]
 		public void EmbeddedEditorShowsTheScript()
 		{
-			string dir = Package.Variant("editor", "TextEditorEmbeded", true);
-			ProcessStartInfo info = new ProcessStartInfo("mono", "package.exe") { UseShellExecute = false, WorkingDirectory = dir };
-			info.EnvironmentVariables["MONO_IOMAP"] = "all";
-			info.EnvironmentVariables["LANG"] = "en_US.UTF-8";
-			using (Process package = Process.Start(info))
+			using (Process package = Process.Start(Package.Info(string.Empty, Package.Variant("editor", "TextEditorEmbeded", true))))
 			{
 				try
 				{
@@ -199,6 +195,21 @@ namespace Green.DbTools.Tests
 				{
 					package.Kill();
 				}
+			}
+		}
+
+		[Theory]
+		[InlineData("/help", "Commandline params", 0)]
+		[InlineData("/x", "Error", 255)]
+		public void GuiPackageAnswersSwitchesInAMessageBox(string args, string caption, int exitCode)
+		{
+			using (Process package = Process.Start(Package.Info(args, StandIn.Bin)))
+			{
+				Assert.NotEqual(string.Empty, XDoTool("search --sync --onlyvisible --name \"^" + caption + "$\""));
+				XDoTool("search --onlyvisible --name \"^OK$\" mousemove --window %1 5 5 click 1");
+
+				Assert.True(package.WaitForExit(30000));
+				Assert.Equal(exitCode, package.ExitCode);
 			}
 		}
 
