@@ -63,7 +63,7 @@ namespace SqlServerStandIn
 	public class Column
 	{
 		public string Name;
-		public char Kind; // 'i' bigint, 'f' float, 's' nvarchar
+		public char Kind; // 'i' bigint, 'f' float, 's' nvarchar, 'x' nvarchar(max)
 	}
 
 	/// <summary>
@@ -171,12 +171,11 @@ INSERT OR IGNORE INTO databases (name, database_id, recovery_model_desc) VALUES 
 
 		public bool Exists(string name)
 		{
-			lock (_catalogLock)
-				return Scalar("SELECT name FROM databases WHERE name = @name", "@name", name) != null;
+			return CatalogName(name) != null;
 		}
 
 		/// <summary>
-		/// The name as the catalog spells it.
+		/// The name as the catalog spells it, or null when there is no such database.
 		/// </summary>
 		public string CatalogName(string name)
 		{
@@ -186,12 +185,8 @@ INSERT OR IGNORE INTO databases (name, database_id, recovery_model_desc) VALUES 
 
 		private object Scalar(string sql, string parameter, string value)
 		{
-			using (SqliteCommand cmd = _catalog.CreateCommand())
-			{
-				cmd.CommandText = sql;
-				cmd.Parameters.AddWithValue(parameter, value);
-				return cmd.ExecuteScalar();
-			}
+			List<object[]> rows = Query(_catalog, sql, Param(parameter, value)).Rows;
+			return rows.Count == 0 ? null : rows[0][0];
 		}
 
 		public void CreateDatabase(string name)
@@ -200,12 +195,7 @@ INSERT OR IGNORE INTO databases (name, database_id, recovery_model_desc) VALUES 
 			{
 				if (Exists(name))
 					throw new SqlError(1801, 16, string.Format("Database '{0}' already exists. Choose a different database name.", name));
-				using (SqliteCommand cmd = _catalog.CreateCommand())
-				{
-					cmd.CommandText = "INSERT INTO databases (name, database_id) VALUES (@name, (SELECT MAX(database_id) + 1 FROM databases))";
-					cmd.Parameters.AddWithValue("@name", name);
-					cmd.ExecuteNonQuery();
-				}
+				Run(_catalog, "INSERT INTO databases (name, database_id) VALUES (@name, (SELECT MAX(database_id) + 1 FROM databases))", Param("@name", name));
 				string file = DatabaseFile(name);
 				File.Delete(file);
 				using (SqliteConnection db = new SqliteConnection(ConnectionString(file)))
@@ -253,6 +243,14 @@ INSERT OR IGNORE INTO databases (name, database_id, recovery_model_desc) VALUES 
 			}
 		}
 
+		/// <summary>
+		/// Whether the database @name holds the file group @group.
+		/// </summary>
+		private bool HasFileGroup(List<SqliteParameter> ps)
+		{
+			return Query(_catalog, "SELECT 1 FROM filegroups WHERE database_name = @name AND name = @group", ps).Rows.Count > 0;
+		}
+
 		public void AddFileGroup(string name, string group)
 		{
 			lock (_catalogLock)
@@ -260,7 +258,7 @@ INSERT OR IGNORE INTO databases (name, database_id, recovery_model_desc) VALUES 
 				CheckAlter(name);
 				List<SqliteParameter> ps = Param("@name", name);
 				ps.Add(new SqliteParameter("@group", group));
-				if (Query(_catalog, "SELECT 1 FROM filegroups WHERE database_name = @name AND name = @group", ps).Rows.Count > 0 || string.Equals(group, "PRIMARY", StringComparison.OrdinalIgnoreCase))
+				if (HasFileGroup(ps) || string.Equals(group, "PRIMARY", StringComparison.OrdinalIgnoreCase))
 					throw new SqlError(1719, 16, string.Format("The filegroup '{0}' already exists in this database.", group));
 				Run(_catalog, "INSERT INTO filegroups (database_name, name) VALUES (@name, @group)", ps);
 			}
@@ -273,7 +271,7 @@ INSERT OR IGNORE INTO databases (name, database_id, recovery_model_desc) VALUES 
 				CheckAlter(name);
 				List<SqliteParameter> ps = Param("@name", name);
 				ps.Add(new SqliteParameter("@group", group));
-				if (Query(_catalog, "SELECT 1 FROM filegroups WHERE database_name = @name AND name = @group", ps).Rows.Count == 0)
+				if (!HasFileGroup(ps))
 					throw new SqlError(1702, 16, string.Format("Filegroup '{0}' does not exist in database '{1}'.", group, name));
 				string path = physical.Replace('\\', '/');
 				if (File.Exists(path))

@@ -166,14 +166,14 @@ namespace SqlServerStandIn
 				reply.Done(0xFD, 0x02, 0);
 				return false;
 			}
-			if (!_server.Exists(database))
+			_loginDatabase = _server.CatalogName(database);
+			if (_loginDatabase == null)
 			{
 				reply.Error(new SqlError(4060, 11, string.Format("Cannot open database \"{0}\" requested by the login. The login failed.", database)));
 				reply.Error(new SqlError(18456, 14, string.Format("Login failed for user '{0}'.", user)));
 				reply.Done(0xFD, 0x02, 0);
 				return false;
 			}
-			_loginDatabase = _server.CatalogName(database);
 			reply.EnvChange(1, _loginDatabase, "master");
 			reply.EnvChange(7, Tokens.Collation, new byte[0]);
 			reply.EnvChange(4, PacketSize.ToString(), PacketSize.ToString());
@@ -186,11 +186,12 @@ namespace SqlServerStandIn
 		}
 
 		/// <summary>
-		/// Makes a database current; null and false when there is none such.
+		/// Makes a database current; false when there is none such.
 		/// </summary>
 		private bool Use(string name)
 		{
-			if (!_server.Exists(name)) return false;
+			string catalogName = _server.CatalogName(name);
+			if (catalogName == null) return false;
 			if (_connection != null) _connection.Dispose();
 			_connection = null;
 			string file = _server.DatabaseFile(name);
@@ -199,7 +200,7 @@ namespace SqlServerStandIn
 				_connection = new SqliteConnection(Server.ConnectionString(file));
 				_connection.Open();
 			}
-			_database = _server.CatalogName(name);
+			_database = catalogName;
 			return true;
 		}
 
