@@ -228,6 +228,7 @@ namespace Green.DbTools
             // script runs.
             if (!CheckServerVersion(_con))
             {
+                _con.Close();
                 return false;
             }
 
@@ -235,6 +236,7 @@ namespace Green.DbTools
             {
                 if (!OnDatabaseExists())
                 {
+                    _con.Close();
                     return false;
                 }
             }
@@ -242,6 +244,7 @@ namespace Green.DbTools
             {
                 if (!OnDataBaseNotExists(_con))
                 {
+                    _con.Close();
                     return false;
                 }
             }
@@ -249,7 +252,11 @@ namespace Green.DbTools
             if (asincron)
             {
                 if (_workComplete != null)
+                {
+                    // Taken off first, so a second run does not call the subscribers twice.
+                    worker.RunWorkerCompleted -= _workComplete;
                     worker.RunWorkerCompleted += _workComplete;
+                }
                 worker.RunWorkerAsync();
             }
             else
@@ -308,6 +315,11 @@ namespace Green.DbTools
 
         private void worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            // A run that threw on the worker failed too, and its new database is dropped.
+            if (e != null && e.Error != null)
+            {
+                OnError();
+            }
             if (!_executor.Abort)
             {
                 if (!_error)
@@ -398,6 +410,8 @@ namespace Green.DbTools
                 // Deletion uses the executor's connection to the target database.
                 Utils.DeleteDatabase(Database, _executor.Connection);
             }
+            // The failed step returned before worker_DoWork could close the target connection.
+            _executor.Connection.Close();
         }
 
         private static string QuoteName(string name)

@@ -236,7 +236,7 @@ namespace Green.DbTools
 			{
 				// The URI names no recipient; Process.Start opens whatever program handles mailto,
 				// and any failure, such as no handler, is shown in a message box.
-				Process.Start(String.Format("mailto:&subject={0}&body={1}", subject, bodyText).Replace("+", " "));
+				Process.Start(String.Format("mailto:?subject={0}&body={1}", subject, bodyText).Replace("+", " "));
 			}
 			catch (Exception ex)
 			{

@@ -60,7 +60,7 @@ namespace Green.DbTools
 			// InputFile must be a manifest resource name of the executable; an unknown name gives
 			// a null stream and the Length read below throws.
 			Stream zipFile = thisExe.GetManifestResourceStream(_inFile);
-			FileStream outStream = File.OpenWrite(_outFile);
+			FileStream outStream = File.Create(_outFile);
 
 			// Buffer is the resource size capped at 32767 bytes. Example: a 100000-byte resource
 			// is copied in reads of 32767, 32767, 32767 and 1699; an empty one gets a zero-length

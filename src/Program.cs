@@ -122,7 +122,8 @@ namespace Green.DbTools
 		 static void PublishException(string ex)
 		 {
 			 SetErrorLog();
-			 if (_params.Silent)
+			 // _params is still null when the switches could not be parsed at all.
+			 if (_params != null && _params.Silent)
 			 {
 				 Trace.WriteLine(ex);
 				 Trace.Flush();
@@ -158,7 +159,7 @@ namespace Green.DbTools
 		 {
 			 // Requiring exactly one listener adds the file only once, however many errors call
 			 // this. Output traced before the first error never reaches the file.
-			 if (_params.ErrorFile != null && Trace.Listeners.Count == 1)
+			 if (_params != null && _params.ErrorFile != null && Trace.Listeners.Count == 1)
 			 {
 				 Trace.Listeners.Add(new TextWriterTraceListener(_params.ErrorFile));
 				 Trace.AutoFlush = true;

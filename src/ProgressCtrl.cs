@@ -6,7 +6,8 @@
  * the counters. Counter setters write their tile text through Control.Invoke, so updates from a
  * worker thread run on the UI thread, and the tile text is not written while the list view has no
  * window handle. The public entry points are Synchronized, so calls from several threads take
- * turns on the same instance.
+ * turns on the same instance; once the control has a handle, a call from any other thread is
+ * posted to the UI thread and not run there, so no caller waits for that thread holding the lock.
  */
 using System;
 using System.Drawing;
@@ -257,11 +258,13 @@ namespace Green.DbTools
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public void Init()
         {
+            if (IsHandleCreated && InvokeRequired) { BeginInvoke(new MethodInvoker(Init)); return; }
             WarningCount = 0;
             // Written to the field directly because the SuccessCount setter rejects negatives.
             // Starting at -1 lets the first AddProgress bring it to 0. Example: three AddProgress
-            // calls give 0, 1 and 2, and EndSuccesfully then gives 3.
+            // calls give 0, 1 and 2, and EndSuccesfully then gives 3. Its tile reads 0 meanwhile.
             _successCount = -1;
+            ChangeTextEx(success, "0 success");
             ErrorCount = 0;
             TotalCount = 0;
             // The working indicator is shown again for the new run.
@@ -293,6 +296,7 @@ namespace Green.DbTools
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public void EndCancel()
         {
+            if (IsHandleCreated && InvokeRequired) { BeginInvoke(new MethodInvoker(EndCancel)); return; }
             _progress.EndCancel();
             SetStatus("Canceled");
             _statusImg.Image = _imgState.Images["Error.png"];
@@ -303,6 +307,7 @@ namespace Green.DbTools
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public void EndError()
         {
+            if (IsHandleCreated && InvokeRequired) { BeginInvoke(new MethodInvoker(EndError)); return; }
             _progress.EndError();
             SetStatus(" Error ...");
             _statusImg.Image = _imgState.Images["Error.png"];
@@ -315,6 +320,7 @@ namespace Green.DbTools
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public void EndSuccesfully()
         {
+            if (IsHandleCreated && InvokeRequired) { BeginInvoke(new MethodInvoker(EndSuccesfully)); return; }
             _progress.EndSuccesfully();
             SetStatus("Success");
             _statusImg.Image = _imgState.Images["Check.png"];
@@ -456,6 +462,7 @@ namespace Green.DbTools
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public void AddProgress(string title)
         {
+            if (IsHandleCreated && InvokeRequired) { BeginInvoke(new Action<string>(AddProgress), title); return; }
             _progress.AddProgress(title);
             TotalCount += -1;
             SuccessCount += 1;
@@ -464,12 +471,14 @@ namespace Green.DbTools
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public void PrepareCancel()
         {
+            if (IsHandleCreated && InvokeRequired) { BeginInvoke(new MethodInvoker(PrepareCancel)); return; }
             _progress.PrepareCancel();
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public void AddLinkContent(string linkName, string linkContent, int wcount)
         {
+            if (IsHandleCreated && InvokeRequired) { BeginInvoke(new Action<string, string, int>(AddLinkContent), linkName, linkContent, wcount); return; }
             // Content is added only when the link name or text is non-empty, and wcount reaches
             // the warning tile only in that case.
             if (linkName.Length > 0 || linkContent.Length >0)

@@ -168,9 +168,15 @@ namespace Green.DbTools
                 openHere = true;
             }
             System.Data.SqlClient.SqlCommand cmd = new SqlCommand(query, con);
-            result = cmd.ExecuteScalar();
-            if (openHere)
-                con.Close();
+            try
+            {
+                result = cmd.ExecuteScalar();
+            }
+            finally
+            {
+                if (openHere)
+                    con.Close();
+            }
             return result;
         }
 

@@ -258,6 +258,8 @@ namespace Green.DbTools {
                 _cmbDatabase.DisplayMember = "name";
             } catch {
                 _err.SetError(_cmbServer, "Can't connect to server");
+            } finally {
+                conn.Close();
             }
 
         }
@@ -283,7 +285,7 @@ namespace Green.DbTools {
         /// </summary>
         public bool isValidDb(String name) {
             name = name.Trim();
-            return Regex.IsMatch(name, @"^([a-z\-_\s]+[0-9]*)+$", RegexOptions.IgnoreCase) && !name.Contains("--");
+            return Regex.IsMatch(name, @"^[a-z\-_\s][a-z0-9\-_\s]*$", RegexOptions.IgnoreCase) && !name.Contains("--");
         }
 
         /// <summary>
@@ -395,7 +397,8 @@ namespace Green.DbTools {
             _progress.ProgressCtrl1.ProgressBar.Value = _progress.ProgressCtrl1.ProgressBar.Maximum;
             _progress.CurBatch = _progress.MaxBatch;
 
-            _progress.HasErrors = true;
+            // Executor_Error may already have flagged the run; a run without errors stays clean.
+            _progress.HasErrors |= Program.Deploy.EndedInError;
         }
 
         private void _cmbDatabase_SelectedIndexChanged(object sender, EventArgs e) {

@@ -143,7 +143,7 @@ namespace Green.DbTools
 
 		public void StartEstimator()
 		{
-			_start = DateTime.Today;
+			_start = DateTime.Now;
 		}
 
 

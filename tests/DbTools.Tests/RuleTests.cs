@@ -10,6 +10,7 @@ using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Green.EasySql;
 using Xunit;
@@ -230,6 +231,7 @@ namespace Green.DbTools.Tests
 				Assert.Equal("Invalid database.", err.GetError(name));
 				Assert.True(form.isValidDb(" Sales_01 "));
 				Assert.False(form.isValidDb("a--b"));
+				Assert.True(Task.Run(() => Assert.False(form.isValidDb(new string('a', 40) + "!"))).Wait(5000));
 				Assert.False(form.isValidServer("  "));
 				Assert.False(form.isValidServer("a'b"));
 				server.Text = "srv";

@@ -9,6 +9,7 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Net.NetworkInformation;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -92,6 +93,17 @@ namespace Green.DbTools.Tests
 			Assert.Equal("(New Database)", names[0]);
 			Assert.Contains(db, names);
 			Assert.Contains("master", names);
+
+			// Each drop-down hands its connection back to the pool, so none is left open.
+			int open = Connections();
+			for (int i = 0; i < 10; i++)
+				Window.Call(_form, "cmbDatabase_dropdown", null, EventArgs.Empty);
+			Assert.InRange(Connections() - open, 0, 1);
+		}
+
+		int Connections()
+		{
+			return IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections().Count(c => c.RemoteEndPoint.Port == _server.Port && c.State == TcpState.Established);
 		}
 
 		[Fact]
@@ -110,6 +122,8 @@ namespace Green.DbTools.Tests
 			Assert.Equal(8, progress.ProgressCtrl1.SuccessCount);
 			Assert.Equal(0, progress.ProgressCtrl1.ErrorCount);
 			Assert.Equal("Close", progress._btnClose.Text);
+			Assert.False(progress.HasErrors);
+			Assert.False(_form.Visible);
 		}
 
 		[Fact]
@@ -128,6 +142,41 @@ namespace Green.DbTools.Tests
 			Assert.Equal(-1, Program._exitCode);
 			Assert.Equal("Operation aborted by user.", progress.ProgressCtrl1.DgScriptProgress.Rows.Cast<DataGridViewRow>().Last().Cells[1].Value);
 			Assert.False(_server.Exists(db));
+		}
+
+		[Fact]
+		public void CancelWhileTheWorkerReportsAStepDoesNotHang()
+		{
+			Exception failure = null;
+			Thread window = new Thread(() =>
+			{
+				try
+				{
+					using (Form form = new Form())
+					{
+						ProgressCtrl progress = new ProgressCtrl();
+						form.Controls.Add(progress);
+						form.Show();
+						Thread worker = new Thread(() => progress.AddProgress("step")) { IsBackground = true };
+						worker.Start();
+						// The window thread does not pump meanwhile, as while it runs a click.
+						Thread.Sleep(500);
+						progress.EndCancel();
+						while (worker.IsAlive)
+							Application.DoEvents();
+						Application.DoEvents();
+						Assert.Equal(3, progress.DgScriptProgress.Rows.Count);
+					}
+				}
+				catch (Exception ex)
+				{
+					failure = ex;
+				}
+			}) { IsBackground = true };
+			window.Start();
+
+			Assert.True(window.Join(20000));
+			Assert.Null(failure);
 		}
 
 		[Fact]
@@ -295,6 +344,33 @@ namespace Green.DbTools.Tests
 			Assert.Equal(-1, Program._exitCode);
 			Assert.False(_server.Exists(db));
 			Assert.Equal(1, Field<frmProgress>("_progress").ProgressCtrl1.ErrorCount);
+		}
+
+		[Fact]
+		public void ExceptionOnTheWorkerFailsTheRunAndDropsTheNewDatabase()
+		{
+			string db = StandIn.NewName("Job6x");
+			Open(db);
+			File.Delete(Utils.GetFullFileName(Settings.DataResource));
+			frmProgress progress = Field<frmProgress>("_progress");
+			DataGridViewRowCollection rows = progress.ProgressCtrl1.DgScriptProgress.Rows;
+			List<string> dialogs;
+			// The completion handler rethrows the exception, which Mono drops; the window is
+			// closed here once the run has shown how it ended.
+			using (System.Windows.Forms.Timer ended = new System.Windows.Forms.Timer { Interval = 100 })
+			{
+				ended.Tick += delegate
+				{
+					if (rows.Count > 0 && ((string)rows[rows.Count - 1].Cells[1].Value).Contains("completed"))
+						progress._btnClose.Text = "Close";
+				};
+				ended.Start();
+				dialogs = Deploy();
+			}
+
+			Assert.Empty(dialogs);
+			Assert.Equal("Operation completed with errors.", rows[rows.Count - 1].Cells[1].Value);
+			Assert.False(_server.Exists(db));
 		}
 
 		[Fact]
