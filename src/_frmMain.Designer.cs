@@ -22,7 +22,7 @@ namespace Green.DbTools {
             this._rbSQLAuth = new System.Windows.Forms.RadioButton();
             this._rbWinAuth = new System.Windows.Forms.RadioButton();
             this.label1 = new System.Windows.Forms.Label();
-            this._cmbServer = new System.Windows.Forms.TextBox();
+            this._txtServer = new System.Windows.Forms.TextBox();
             this._lnkSite = new System.Windows.Forms.LinkLabel();
             this._cmbDatabase = new System.Windows.Forms.ComboBox();
             this.label7 = new System.Windows.Forms.Label();
@@ -138,13 +138,13 @@ namespace Green.DbTools {
             this.label1.TabIndex = 23;
             this.label1.Text = "Server";
             // 
-            // _cmbServer
+            // _txtServer
             // 
-            this._cmbServer.Location = new System.Drawing.Point(195, 156);
-            this._cmbServer.Name = "_cmbServer";
-            this._cmbServer.Size = new System.Drawing.Size(172, 20);
-            this._cmbServer.TabIndex = 22;
-            this._cmbServer.Text = "localhost";
+            this._txtServer.Location = new System.Drawing.Point(195, 156);
+            this._txtServer.Name = "_txtServer";
+            this._txtServer.Size = new System.Drawing.Size(172, 20);
+            this._txtServer.TabIndex = 22;
+            this._txtServer.Text = "localhost";
             // 
             // _lnkSite
             // 
@@ -284,7 +284,7 @@ namespace Green.DbTools {
             this.Controls.Add(this._rbSQLAuth);
             this.Controls.Add(this._rbWinAuth);
             this.Controls.Add(this.label1);
-            this.Controls.Add(this._cmbServer);
+            this.Controls.Add(this._txtServer);
             this.Controls.Add(this.label10);
             this.Controls.Add(this._pnlControl);
             this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedSingle;
@@ -314,7 +314,7 @@ namespace Green.DbTools {
         private System.Windows.Forms.RadioButton _rbSQLAuth;
         private System.Windows.Forms.RadioButton _rbWinAuth;
         private System.Windows.Forms.Label label1;
-        private System.Windows.Forms.TextBox _cmbServer;
+        private System.Windows.Forms.TextBox _txtServer;
         private System.Windows.Forms.ComboBox _cmbDatabase;
         private System.Windows.Forms.Label label7;
         private System.Windows.Forms.LinkLabel _lnkReadme;

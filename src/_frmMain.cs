@@ -56,7 +56,7 @@ namespace Green.DbTools {
             _rbSQLAuth.Checked = !_rbWinAuth.Checked;
             _txtPassword.Text = Program._params.Password != null ? Program._params.Password : Settings.DefaultPassword;
             // A server setting of only spaces counts as unset, so "localhost" is used.
-            _cmbServer.Text = (Program._params.Server != null ? Program._params.Server : (Settings.DefaultServer.Trim().Length > 0 ? Settings.DefaultServer : "localhost"));
+            _txtServer.Text = (Program._params.Server != null ? Program._params.Server : (Settings.DefaultServer.Trim().Length > 0 ? Settings.DefaultServer : "localhost"));
             string db = Program._params.Database != null ? Program._params.Database : Settings.DefaultDataBase;
 
             Text = string.Format("EasySQL {0} package", Settings.OperationType);
@@ -232,7 +232,7 @@ namespace Green.DbTools {
         /// reloads the database names. Any failure only marks the server box with an error.
         /// </summary>
         private void cmbDatabase_dropdown(object sender, EventArgs e) {
-            SqlConnection conn = Utils.GetConnection(_cmbServer.Text, _rbWinAuth.Checked, _txtUser.Text, _txtPassword.Text, "master");
+            SqlConnection conn = Utils.GetConnection(_txtServer.Text, _rbWinAuth.Checked, _txtUser.Text, _txtPassword.Text, "master");
             try {
                 _err.Clear();
                 _cmbDatabase.DataSource = null;
@@ -257,7 +257,7 @@ namespace Green.DbTools {
                 _cmbDatabase.DataSource = lst;
                 _cmbDatabase.DisplayMember = "name";
             } catch {
-                _err.SetError(_cmbServer, "Can't connect to server");
+                _err.SetError(_txtServer, "Can't connect to server");
             } finally {
                 conn.Close();
             }
@@ -302,8 +302,8 @@ namespace Green.DbTools {
         public bool IsValid() {
             _err.Clear();
             bool valid = true;
-            if (!isValidServer(_cmbServer.Text)) {
-                _err.SetError(_cmbServer, "Invalid server");
+            if (!isValidServer(_txtServer.Text)) {
+                _err.SetError(_txtServer, "Invalid server");
                 valid = false;
             }
 
@@ -374,7 +374,7 @@ namespace Green.DbTools {
                 Program.Deploy.NewDatabase = _txtNew.Visible;
             }
 
-            Program.Deploy.Server = _cmbServer.Text;
+            Program.Deploy.Server = _txtServer.Text;
             Program.Deploy.Password = _txtPassword.Text;
             Program.Deploy.User = _txtUser.Text;
             Program.Deploy.Winauth = _rbWinAuth.Checked;

@@ -219,7 +219,7 @@ namespace Green.DbTools.Tests
 			Window.Start(string.Empty);
 			using (_frmMain form = new _frmMain(false))
 			{
-				TextBox server = Window.Find<TextBox>(form, "_cmbServer");
+				TextBox server = Window.Find<TextBox>(form, "_txtServer");
 				TextBox name = Window.Find<TextBox>(form, "_txtNew");
 				ErrorProvider err = (ErrorProvider)typeof(_frmMain).GetField("_err", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
 				form.Show();

@@ -47,7 +47,7 @@ namespace Green.DbTools.Tests
 			Window.Start(string.Empty, settings);
 			_form = new _frmMain(false);
 			_form.Show();
-			Field<TextBox>("_cmbServer").Text = _server.Server;
+			Field<TextBox>("_txtServer").Text = _server.Server;
 			Field<TextBox>("_txtNew").Text = database;
 			return _form;
 		}
@@ -320,7 +320,7 @@ namespace Green.DbTools.Tests
 			Window.Start(string.Empty, "OperationType", "Update", "DataBase", db);
 			_form = new _frmMain(false);
 			_form.Show();
-			Field<TextBox>("_cmbServer").Text = _server.Server;
+			Field<TextBox>("_txtServer").Text = _server.Server;
 
 			Assert.Equal("EasySQL Update package", _form.Text);
 			Assert.Equal("Update", Field<Button>("_btnDeploy").Text);
@@ -380,7 +380,7 @@ namespace Green.DbTools.Tests
 			{
 				string db = StandIn.NewName("Job7w");
 				Open(db);
-				Field<TextBox>("_cmbServer").Text = older.Server;
+				Field<TextBox>("_txtServer").Text = older.Server;
 
 				List<string> dialogs;
 				using (Dialogs watcher = new Dialogs { Answer = DialogResult.No })
