@@ -156,7 +156,7 @@ namespace Green.DbTools {
             this._lnkSite.TabIndex = 34;
             this._lnkSite.TabStop = true;
             this._lnkSite.Text = "www.tools-vendor.example";
-            this._lnkSite.LinkClicked += new System.Windows.Forms.LinkLabelLinkClickedEventHandler(this.linkLabel4_LinkClicked);
+            this._lnkSite.LinkClicked += new System.Windows.Forms.LinkLabelLinkClickedEventHandler(this._lnkSite_LinkClicked);
             // 
             // _cmbDatabase
             // 

@@ -223,7 +223,7 @@ namespace Green.DbTools {
             return img;
         }
 
-        private void linkLabel4_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e) {
+        private void _lnkSite_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e) {
             Process.Start("http://www.tools-vendor.example");
         }
 
@@ -241,8 +241,8 @@ namespace Green.DbTools {
 
                 // Major version 8 reads the older system table; other versions read the catalog
                 // view. Both have a name column.
-                int sverVersion = Utils.GetServerVersion(conn);
-                string tableName = sverVersion==8 ? "master..sysdatabases" : "sys.databases";
+                int serverVersion = Utils.GetServerVersion(conn);
+                string tableName = serverVersion==8 ? "master..sysdatabases" : "sys.databases";
 
                 string sql = string.Format("select [name] from {0} ORDER BY [name] ASC", tableName);
                 using (SqlDataAdapter ad = new SqlDataAdapter(sql, conn))
