@@ -435,7 +435,7 @@ namespace Green.DbTools
             // through sys.databases; the name is passed as a parameter.
             string databaseTable = dbVersion == 8 ? "master..sysdatabases" : "sys.databases";
             var cm = new SqlCommand(string.Format("SELECT * FROM {0} WHERE [name]= @name",databaseTable), con);
-            cm.Parameters.AddWithValue("@name", (object)dbName ?? string.Empty);
+            cm.Parameters.AddWithValue("@name", dbName ?? string.Empty);
             // Any returned row means the database exists.
             return cm.ExecuteScalar() != null;
         }

@@ -58,7 +58,6 @@ namespace Green.DbTools
             System.Windows.Forms.Control.CheckForIllegalCrossThreadCalls = false;
             InitializeComponent();
 
-            var resources = new System.ComponentModel.ComponentResourceManager(typeof(ProgressCtrl));
             // The wrapper needs the grid and image list that InitializeComponent creates, so it
             // comes after that call, and its images are found by the keys set there.
             _progress = new Progress2nd (_dgScriptProgress);
@@ -78,8 +77,7 @@ namespace Green.DbTools
         {
             // The first tile is left blank, in the area where _statusImg sits over the list view;
             // the named tiles follow in display order.
-            var t1 = new ListViewItem("");
-            _lvScriptSummary.Items.AddRange(new ListViewItem[] { t1, status, total,success,warnings,errors});
+            _lvScriptSummary.Items.AddRange(new ListViewItem[] { new ListViewItem(""), status, total,success,warnings,errors});
         }
         #region Windows Form Designer generated code
 
@@ -313,7 +311,7 @@ namespace Green.DbTools
             _statusImg.Image = _imgState.Images["Error.png"];
             // Adds one to the error tile, and the success count drops by one with the same floor
             // at 0 as a cancel.
-            ErrorCount = (_errorCount + 1);
+            ErrorCount = _errorCount + 1;
             SuccessCount -= 1;
         }
         

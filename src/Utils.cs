@@ -151,8 +151,7 @@ namespace Green.DbTools
             // Uses a 10-second connect timeout; the connection is returned unopened and the caller
             // owns it.
             cnnStrBuilder.ConnectTimeout = 10;
-            SqlConnection con = new SqlConnection(cnnStrBuilder.ConnectionString);
-            return con;
+            return new SqlConnection(cnnStrBuilder.ConnectionString);
         }
 
 
