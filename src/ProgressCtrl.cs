@@ -1,6 +1,6 @@
 /*
  * Shows deployment progress in a Windows Forms control. It has a tile list of summary counts, a
- * step grid driven through a Progress2nd wrapper, a progress bar and a status image. Deploy code
+ * step grid driven through a GridProgress wrapper, a progress bar and a status image. Deploy code
  * reports through the AbstractProgress calls: Init, then AddProgress and AddLinkContent, then one
  * of EndSuccesfully, EndError or EndCancel. Each call forwards the step to the wrapper and updates
  * the counters. Counter setters write their tile text through Control.Invoke, so updates from a
@@ -60,7 +60,7 @@ namespace Green.DbTools
 
             // The wrapper needs the grid and image list that InitializeComponent creates, so it
             // comes after that call, and its images are found by the keys set there.
-            _progress = new Progress2nd (_dgScriptProgress);
+            _progress = new GridProgress (_dgScriptProgress);
             _progress.EmptyImage = _imgList.Images["transparent"];
             _progress.DoneImage = _imgList.Images["done"];
             _progress.ErrorImage = _imgList.Images["error"];
@@ -218,11 +218,11 @@ namespace Green.DbTools
         private System.Windows.Forms.Label _lblDetails;
         private System.Windows.Forms.DataGridView _dgScriptProgress;
         private System.Windows.Forms.ProgressBar _progressBar;
-        private Progress2nd _progress;
+        private GridProgress _progress;
         private System.ComponentModel.IContainer components;
         private System.Windows.Forms.ImageList _imgState;
 
-        internal Progress2nd Progress
+        internal GridProgress Progress
         {
             get{return _progress;}
             

@@ -13,7 +13,7 @@ using System.Collections.Generic;
 
 namespace Green.DbTools
 {
-	public class Progress2nd : AbstractProgress
+	public class GridProgress : AbstractProgress
 	{
 		/// <summary>
 		/// Row height taken once from the grid's row template; used to place the progress picture.
@@ -59,7 +59,7 @@ namespace Green.DbTools
 		}
 
 
-		public Progress2nd(DataGridView view)
+		public GridProgress(DataGridView view)
 		{
 			// The grid is configured before _rowHeight is read and before the delegates are bound.
 			_instance = ConfigureGrid(view);
