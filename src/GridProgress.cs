@@ -19,7 +19,7 @@ namespace Green.DbTools
 		/// Row height taken once from the grid's row template; used to place the progress picture.
 		/// </summary>
 		int _rowHeight;
-		DataGridView _instance = null;
+		DataGridView _grid = null;
 
 		Image _doneImage = null;
 		Image _emptyImage = null;
@@ -54,7 +54,7 @@ namespace Green.DbTools
 			{
 				GridLinkClickedEventArgs e = new GridLinkClickedEventArgs(linkContent, linktext);
 				// The grid, not this object, is passed as sender.
-				LinkClicked(_instance, e);
+				LinkClicked(_grid, e);
 			}
 		}
 
@@ -62,8 +62,8 @@ namespace Green.DbTools
 		public GridProgress(DataGridView view)
 		{
 			// The grid is configured before _rowHeight is read and before the delegates are bound.
-			_instance = ConfigureGrid(view);
-			_rowHeight = _instance.RowTemplate.Height;
+			_grid = ConfigureGrid(view);
+			_rowHeight = _grid.RowTemplate.Height;
 
 			SetLastItemDone = new SetItemDoneDelegate(this.SetLastProgressItemDoneEx);
 			AddRowDelegate = new CreateRowDelegate(this.CreateRowEx);
@@ -237,25 +237,25 @@ namespace Green.DbTools
 		{
 			// Without a window handle Invoke cannot run, so the update is dropped rather than
 			// queued.
-			if (_instance.IsHandleCreated)
+			if (_grid.IsHandleCreated)
 			{
 				
 				// Invoke is synchronous: the worker waits until the UI thread has updated the row.
-				_instance.Invoke(SetLastItemDone);
+				_grid.Invoke(SetLastItemDone);
 				
 			}
 		}
 
 		public void ApplyLinks()
 		{
-			if(!_instance.IsHandleCreated) 
+			if(!_grid.IsHandleCreated) 
 				return;
 
 			foreach (int i in _linkcontents.Keys)
 			{
 				// Writes only the title (index 0) into column 2 of the keyed row; the content
 				// stays in the dictionary for the click handler.
-				_instance.Invoke(AddLink, new object[] { i, _linkcontents[i][0] });
+				_grid.Invoke(AddLink, new object[] { i, _linkcontents[i][0] });
 			}
 		}
 		private void PositionProgressImage()
@@ -282,12 +282,12 @@ namespace Green.DbTools
 		}
 		private void AddLinkEx(int i, string title)
 		{
-			_instance[2,i].Value = title;
+			_grid[2,i].Value = title;
 		}
 
 		private void SetLastProgressItemDoneEx()
 		{
-			lock (_instance)
+			lock (_grid)
 			{
 				int row = LastItem;
 				// -1 means the grid has no rows yet, as on the first AddProgress call.
@@ -295,8 +295,8 @@ namespace Green.DbTools
 					return;
 
 				// Scrolls so the finished row is visible before its image changes to DoneImage.
-				_instance.FirstDisplayedScrollingRowIndex = row;
-				_instance[0, row].Value = DoneImage;
+				_grid.FirstDisplayedScrollingRowIndex = row;
+				_grid[0, row].Value = DoneImage;
 				
 			}
 		}
@@ -310,20 +310,20 @@ namespace Green.DbTools
 		{
 			// Held across the synchronous Invoke, so concurrent CreateRow calls from worker
 			// threads add rows one at a time.
-			lock (_instance)
+			lock (_grid)
 			{
-				if (_instance.IsHandleCreated)
+				if (_grid.IsHandleCreated)
 				{
-					_instance.Invoke(AddRowDelegate, img, operation);
+					_grid.Invoke(AddRowDelegate, img, operation);
 				}
 			}
 		}
 
 		private void CreateRowEx(Image img, string operation)
 		{
-			_instance.Rows.Add(img, operation);
+			_grid.Rows.Add(img, operation);
 			// LastItem now points at the row just added, so the newest step stays in view.
-			_instance.FirstDisplayedScrollingRowIndex = LastItem;
+			_grid.FirstDisplayedScrollingRowIndex = LastItem;
 		}
 
 		private void PositionProgressImageEx()
@@ -333,8 +333,8 @@ namespace Green.DbTools
 				// Rows below the first visible row times row height, plus a 5-pixel margin.
 				// Example: grid Top 10, LastItem 7, first visible row 3, row height 22 gives 10 +
 				// 4*22 + 5 = 103.
-				_prg.Top = _instance.Top + (LastItem - _instance.FirstDisplayedScrollingRowIndex) * _rowHeight + 5;
-				_prg.Left = _instance.Left + 6;
+				_prg.Top = _grid.Top + (LastItem - _grid.FirstDisplayedScrollingRowIndex) * _rowHeight + 5;
+				_prg.Left = _grid.Left + 6;
 			}
 		}
 
@@ -345,7 +345,7 @@ namespace Green.DbTools
 			get
 			{
 				// -1 when the grid is empty.
-				return _instance.Rows.Count - 1;
+				return _grid.Rows.Count - 1;
 			}
 		}
 
