@@ -41,7 +41,7 @@ namespace Green.DbTools
             return result;
         }
 
-        #region Implementation of IHost
+        #region Deploy callbacks
 
         public override bool OnDatabaseExists()
         {
@@ -89,7 +89,7 @@ namespace Green.DbTools
             MessageBox.Show(ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
         }
 
-        #endregion Implementation of IHost
+        #endregion Deploy callbacks
 
     }
 }
