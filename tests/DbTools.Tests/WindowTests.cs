@@ -136,7 +136,9 @@ namespace Green.DbTools.Tests
 
 			using (new Dialogs { CancelAtRow = 4 })
 				Field<Button>("_btnDeploy").PerformClick();
-			for (DateTime end = DateTime.Now.AddSeconds(60); progress.ProgressCtrl1.ProgressBar.Value == 0 && DateTime.Now < end; Thread.Sleep(50))
+			// The run has ended when the completion handler fills the bar; the steps alone do not.
+			ProgressBar bar = progress.ProgressCtrl1.ProgressBar;
+			for (DateTime end = DateTime.Now.AddSeconds(60); bar.Value < bar.Maximum && DateTime.Now < end; Thread.Sleep(50))
 				Application.DoEvents();
 
 			Assert.Equal(-1, Program._exitCode);
